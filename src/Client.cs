@@ -2,7 +2,7 @@
  * Tracks two roles for the local player: a fallen ally waiting to be revived (`fallen`) and a
  * helper channeling a revival (`ritual`). On death, the prefix records a `Fallen`. `Created` tags
  * the grave's ZDO with its key, `Delay` stretches the vanilla respawn, and the finalizer creates a
- * temporary grave when needed. `Tick` sends `Watch` until an `Available` reply matches. A `Return`
+ * temporary grave when needed. `Tick` sends `Open` until an `Available` reply matches. A `Return`
  * packet starts `Respawn(true)`, which steers `FindSpawnPoint` to the grave and lets `Spawned`
  * restore health, skills and gear. As helper, hover and interact send `Start`, and a `Channel`
  * packet begins the ritual. `Tick` then either sends `Finish` or `Cancel`s it, and `Draw` renders
@@ -462,9 +462,9 @@ internal sealed class Client : IDisposable
           ZInput.GetButtonDown("Use")))) Respawn(false);
       else if (!escape.Accepted && Plugin.Now >= escape.Retry)
       {
-        // `Watch` is resent every 0.65 s with the seconds left until `Deadline`, until `Accepted`.
+        // `Open` is resent every 0.65 s with the seconds left until `Deadline`, until `Accepted`.
         escape.Retry = Plugin.Now + 0.65;
-        Plugin.Request(new(Op.Watch, escape.Key, 0, escape.Grave, default,
+        Plugin.Request(new(Op.Open, escape.Key, 0, escape.Grave, default,
           (float)(escape.Deadline - Plugin.Now)));
       }
     }

@@ -43,7 +43,7 @@ namespace RevivalStone {
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 Stone.Install();
             } catch (Exception e) {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 Error(e);
                 enabled=false;
             }

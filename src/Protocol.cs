@@ -1,8 +1,8 @@
 /*
  * Holds the fixed-size message passed between host and players, plus two pure helpers: one sizes
- * and words the waiting panel, the other picks a spot beside a grave. Decode reads fields in a
- * fixed order and can drop a message through a caller filter. Placement gets its ground probe and
- * free-space test as callbacks.
+ * and words the waiting panel, the other picks a spot beside a grave. Encode writes and Decode
+ * reads fields in one fixed order, and Decode can drop a message through a caller filter.
+ * Placement gets its ground probe and free-space test as callbacks.
  */
 using UnityEngine;
 
@@ -21,6 +21,12 @@ namespace RevivalStone {
 
         internal Packet(Op op, long key, long attempt = 0, ZDOID grave = default, Vector3 point = default, float time = 0) {
             Op=op; Key=key; Attempt=attempt; Grave=grave; Point=point; Time=time;
+        }
+
+        internal ZPackage Encode() {
+            ZPackage p=new ZPackage();
+            p.Write((int)Op);p.Write(Key);p.Write(Attempt);p.Write(Grave.UserID);p.Write(Grave.ID);p.Write(Point);p.Write(Time);
+            return p;
         }
 
         internal static Packet Decode(ZPackage p, System.Func<Op,long,long,bool> accept = null) {

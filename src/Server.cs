@@ -208,7 +208,7 @@ internal sealed partial class Server
                 {
                     Plugin.Send(peer, new Packet(Op.Stop, p.Key));
                 }
-                else Plugin.Send(peer, new Packet(Op.Ready, p.Key, window.Attempt, d.Grave, default, Plugin.Configs.Duration));
+                else Plugin.Send(peer, new Packet(Op.Channel, p.Key, window.Attempt, d.Grave, default, Plugin.Configs.Duration));
                 break;
             case Op.Cancel: if (window.Cancel(peer, p.Attempt)) Plugin.Send(peer, new Packet(Op.Stop, p.Key, p.Attempt)); break;
             case Op.Finish:
@@ -232,6 +232,32 @@ internal sealed partial class Server
     }
 
     /// <summary>
+    /// Opens a record for a waiting victim. A repeat for an active key from the same victim and
+    /// grave only re-advertises it. A new record needs the peer's own dead body, time left, no
+    /// other record for the victim and a body other than the last one opened for this peer.
+    /// </summary>
+    private void Open(long peer, Packet p)
+    {
+        if (active.TryGetValue(p.Key, out Death known))
+        {
+            if (known.State.Victim == peer && known.Grave == p.Grave) known.Advertise = 0;
+            return;
+        }
+        ZDO body = Body(peer);
+        if (!Owns(peer, body) || !Dead(body) || p.Time <= 0f || active.Values.Any(other => other.State.Victim == peer)
+            || (lastBody.TryGetValue(peer, out ZDOID last) && last == body.m_uid)) return;
+        Death d = new Death
+        {
+            Key = p.Key, Owner = Profile(body), Body = body.m_uid, Grave = p.Grave,
+            Temporary = ZDOMan.instance.GetZDO(p.Grave)?.GetPrefab() == GraveRules.Temporary.GetStableHashCode(),
+            State = new Window(peer, Plugin.Now + Math.Min(p.Time, Plugin.Configs.Seconds.Value))
+        };
+        if (!Waiting(d)) return;
+        active.Add(d.Key, d); lastBody[peer] = body.m_uid;
+        Plugin.Trace("Opened revival " + d.Key);
+    }
+
+    /// <summary>
     /// Stops and cancels the helper's attempt but leaves the record in active, so it keeps being
     /// checked and advertised.
     /// </summary>
@@ -243,14 +269,14 @@ internal sealed partial class Server
     }
 
     /// <summary>
-    /// Removes the record, retires a temporary grave, then broadcasts Remove on success or Stop
+    /// Removes the record, retires a temporary grave, then broadcasts Celebrate on success or Closed
     /// otherwise. The grave ID is sent only for temporary graves.
     /// </summary>
     private void Close(Death d, bool success = false)
     {
         active.Remove(d.Key); d.State.Close();
         if (d.Temporary) TemporaryGrave.Retire(d.Grave, d.Key);
-        Broadcast(new Packet(success ? Op.Remove : Op.Stop, d.Key, 0L, d.Temporary ? d.Grave : default, d.Point));
+        Broadcast(new Packet(success ? Op.Celebrate : Op.Closed, d.Key, 0L, d.Temporary ? d.Grave : default, d.Point));
     }
 
     internal void Tick()
@@ -270,7 +296,7 @@ internal sealed partial class Server
             if (w.Helper != 0L && (Plugin.Now > w.Finish + 8.0 || !Valid(d, w.Helper, false))) Interrupt(d);
             // Adverts repeat every 3 s with the seconds left. For example, Deadline 130 at Now 100
             // sends 30.
-            if (Plugin.Now >= d.Advertise) { d.Advertise = Plugin.Now + 3; Broadcast(new Packet(Op.Advert, d.Key, 0L, d.Grave, default, (float)(w.Deadline - Plugin.Now))); }
+            if (Plugin.Now >= d.Advertise) { d.Advertise = Plugin.Now + 3; Broadcast(new Packet(Op.Available, d.Key, 0L, d.Grave, default, (float)(w.Deadline - Plugin.Now))); }
         }
         if (Plugin.Now < nextCollection) return;
         nextCollection = Plugin.Now + 3;

@@ -18,7 +18,7 @@ internal sealed class Settings
     internal readonly ConfigEntry<bool> LocalParticles, LocalSounds, LocalCountdown;
     /// <summary>
     /// Combines WindowSeconds and RitualSeconds through Rules.Duration. Server code uses this value
-    /// for Begin and for the Ready reply.
+    /// for Begin and for the Channel reply.
     /// </summary>
     internal int Duration => Rules.Duration(Seconds.Value, Ritual.Value);
 
@@ -70,4 +70,12 @@ internal sealed class Settings
     internal bool ShowTime => Locked.Value ? Countdown.Value : LocalCountdown.Value;
     internal bool ShowEffects => Locked.Value ? Particles.Value : LocalParticles.Value;
     internal bool PlaySound => Locked.Value ? Sounds.Value : LocalSounds.Value;
+}
+
+/// <summary>
+/// Tag read by a configuration manager; only the admin-only flag is set here.
+/// </summary>
+internal sealed class ConfigurationManagerAttributes
+{
+    public bool? IsAdminOnly;
 }

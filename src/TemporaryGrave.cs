@@ -50,7 +50,7 @@ namespace RevivalStone {
             if (!view || !view.IsValid() || !view.IsOwner()) return ZDOID.None;
             instance.GetComponent<TombStone>().Setup(player.GetPlayerName(), profile);
             var zdo = view.GetZDO();
-            zdo.Set("IDanom8_RS_death", key);
+            zdo.Set(Client.Mark, key);
             // The grave outlives its deadline by 45 seconds; for example, a deadline of 1000 gives
             // an expiry of 1045.
             lifetime.expiry = deadline + 45d;
@@ -66,7 +66,7 @@ namespace RevivalStone {
             var view = instance.GetComponent<ZNetView>();
             // The stored death key must match, so a stale ID cannot retire the grave of another
             // death.
-            if (!view || !view.IsValid() || view.GetZDO().GetLong("IDanom8_RS_death", 0L) != key) return;
+            if (!view || !view.IsValid() || view.GetZDO().GetLong(Client.Mark, 0L) != key) return;
             lifetime.retired = true;
         }
 
