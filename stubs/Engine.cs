@@ -76,7 +76,6 @@ namespace UnityEngine
             {
                 Component copy = c.Clone();
                 copy.gameObject = g;
-                if (copy is Transform t) { t.parent = null; t.children.Clear(); }
                 g.components.Add(copy);
             }
             if (!asPrefab) g.name = original.name + "(Clone)";
