@@ -131,6 +131,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath => path;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        /// <summary>The bound entry of a section and key, or null.</summary>
+        public ConfigEntryBase this[string section, string key] => entries.FirstOrDefault(e => e.Section == section && e.Key == key);
 
         public ConfigFile(string path) { this.path = path; stored = Read(); }
 

@@ -59,8 +59,8 @@ namespace UnityEngine
             if (!prefab) Scene.Objects.Add(this);
         }
 
-        /// <summary>A prefab: it keeps components but never wakes, updates or collides.</summary>
-        internal static GameObject Prefab(string name, params Type[] types)
+        /// <summary>A prefab, as the start loads one: it keeps components but never wakes, updates or collides.</summary>
+        public static GameObject Prefab(string name, params Type[] types)
         {
             GameObject g = new GameObject(name, false, true);
             foreach (Type type in types) g.Attach(type);

@@ -162,8 +162,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public static void RaiseItemsRegisteredFejd() => OnItemsRegisteredFejd?.Invoke();
-
         /// <summary>Puts the items and their recipes into ObjectDB, rebuilds its tables, then tells the listeners.</summary>
         public static void RaiseItemsRegistered()
         {

@@ -1,0 +1,25 @@
+/*
+ * A world of the stand-in game started as the start (example/) starts it, in its own config folder.
+ * Disposing it unpatches what the plug-in patched and destroys the world's objects, so the next
+ * test starts afresh.
+ */
+using System;
+using System.IO;
+using HarmonyLib;
+using UnityEngine;
+
+namespace RevivalStone.Tests;
+
+public abstract class World : IDisposable
+{
+    protected readonly string Folder = Directory.CreateTempSubdirectory("revivalstone").FullName;
+
+    internal Example.Program Start() => Example.Program.Start(Folder);
+
+    public void Dispose()
+    {
+        new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+        foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>()) UnityEngine.Object.Destroy(t.gameObject);
+        Directory.Delete(Folder, true);
+    }
+}
