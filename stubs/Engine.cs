@@ -32,7 +32,7 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            Scene.Objects.Where(g => g && !g.prefab).SelectMany(g => g.components).OfType<T>().ToArray();
+            Scene.Objects.Where(g => g && !g.InPrefab).SelectMany(g => g.components).OfType<T>().ToArray();
     }
 
     public sealed class GameObject : Object
@@ -44,6 +44,8 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public bool activeSelf => active;
+        /// <summary>A prefab, or an object placed under one, which then belongs to that prefab.</summary>
+        internal bool InPrefab => prefab || (transform.parent != null && transform.parent.gameObject.InPrefab);
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name) : this(name, false) => Start();
@@ -157,7 +159,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        internal Transform parent;
+        public Transform parent { get; private set; }
         internal readonly List<Transform> children = new();
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;

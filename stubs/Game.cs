@@ -73,20 +73,43 @@ public sealed class Player : Humanoid
         ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
         zdo?.Set(ZDOVars.s_playerID, id); zdo?.Set(ZDOVars.s_playerName, name);
     }
-    public long GetPlayerID() => playerID;
+    /// <summary>The id on the body's ZDO, so another session's body answers with its own.</summary>
+    public long GetPlayerID() => GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_playerID, playerID) ?? playerID;
     public string GetPlayerName() => playerName;
     public Skills GetSkills() => skills;
     public Ragdoll GetRagdoll() => ragdoll;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
 
-    /// <summary>The player dies: the dead flag and zero health go on its ZDO, then the game asks for a respawn.</summary>
+    /// <summary>
+    /// The player dies: the dead flag and zero health go on its ZDO, a ragdoll lies at the body, a
+    /// grave set up for the player takes a non-empty inventory, skills drop, then the game asks for
+    /// a respawn.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath()
     {
         m_dead = true;
         SetHealth(0);
         GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_dead, true);
+        ragdoll = new GameObject("player_ragdoll", typeof(Ragdoll)).GetComponent<Ragdoll>();
+        ragdoll.transform.position = transform.position;
+        if (m_inventory.NrOfItems() > 0)
+        {
+            GameObject grave = Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), GetCenterPoint(), transform.rotation);
+            foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) grave.GetComponent<Container>().GetInventory().AddItem(item);
+            m_inventory.GetAllItems().Clear();
+            grave.GetComponent<TombStone>().Setup(GetPlayerName(), GetPlayerID());
+        }
+        skills.OnDeath();
         Game.instance?.RequestRespawn(10, true);
+    }
+
+    /// <summary>The local, living player's Use key interacts with what it aims at; AltPlace held makes it the alternate use.</summary>
+    void Update()
+    {
+        if (this != m_localPlayer || IsDead() || !ZInput.GetButtonDown("Use")) return;
+        FindHoverObject(out GameObject hover, out _);
+        if (hover) hover.GetComponentInParent<Interactable>()?.Interact(this, false, ZInput.GetButton("AltPlace"));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -164,6 +187,8 @@ public sealed class Skills
     readonly Dictionary<string, float> levels = new();
     public float GetSkillLevel(string skill) => levels.TryGetValue(skill, out float level) ? level : 0;
     public void SetSkillLevel(string skill, float level) => levels[skill] = level;
+    /// <summary>Death costs a twentieth of every level.</summary>
+    public void OnDeath() { foreach (string skill in levels.Keys.ToArray()) levels[skill] *= 0.95f; }
     public void Save(ZPackage package)
     {
         package.Write(levels.Count);

@@ -92,12 +92,15 @@ public sealed class ZDOMan
 
 public sealed class ZNetView : MonoBehaviour
 {
+    /// <summary>The ZDO the next instance takes instead of a new one (ZNetScene.CreateObject sets it).</summary>
+    internal static ZDO m_initZDO;
     ZDO zdo;
     public bool m_persistent = true;
 
-    /// <summary>A new instance gets a ZDO of this session; the start may hand one in first.</summary>
+    /// <summary>A new instance gets a ZDO of this session, or the one handed in.</summary>
     void Awake()
     {
+        zdo = m_initZDO; m_initZDO = null;
         if (zdo == null && ZDOMan.instance != null)
             zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", "").GetStableHashCode());
     }
@@ -118,6 +121,22 @@ public sealed class ZNetScene : MonoBehaviour
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new();
 
     void Awake() => instance = this;
+
+    /// <summary>Another session's ZDO with a known prefab gets an instance here, once.</summary>
+    void Update()
+    {
+        HashSet<ZDOID> shown = FindObjectsOfType<ZNetView>().Where(v => v.GetZDO() != null).Select(v => v.GetZDO().m_uid).ToHashSet();
+        foreach (ZDO zdo in ZDOMan.instance.All().ToArray())
+            if (zdo.GetOwner() != ZDOMan.GetSessionID() && !shown.Contains(zdo.m_uid) && GetPrefab(zdo.GetPrefab())) CreateObject(zdo);
+    }
+
+    /// <summary>An instance of the ZDO's prefab bound to that ZDO.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        ZNetView.m_initZDO = zdo;
+        return Instantiate(GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), Quaternion.identity);
+    }
+
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     public GameObject FindInstance(ZDOID id) =>
