@@ -174,9 +174,9 @@ internal sealed class Program
                 allyDeadline = Time.realtimeSinceStartup + Plugin.Configs.Seconds.Value;
                 grave.Set(Client.Mark, allyKey);
                 ZNetScene.instance.CreateObject(grave).GetComponent<Container>().GetInventory().AddItem(Carried(ObjectDB.instance.GetItemPrefab("Wood"), 10));
-                return Then("Ally died\n" + FromAlly(new Packet(Op.Open, allyKey, 0, allyGrave, default, allyDeadline - Time.realtimeSinceStartup)));
+                return Then("Ally died\n" + AllyOpens());
             case ["ally", "open"] when allyKey != 0:
-                return Then(FromAlly(new Packet(Op.Open, allyKey, 0, allyGrave, default, allyDeadline - Time.realtimeSinceStartup)));
+                return Then(AllyOpens());
             case ["ally", "withdraw"] when allyKey != 0:
                 return Then(FromAlly(new Packet(Op.Withdraw, allyKey)));
             default:
@@ -190,6 +190,9 @@ internal sealed class Program
         ally.m_rpc.Deliver(Channel, new ZPackage(packet.Encode().GetArray()));
         return "Ally -> host: " + Describe(packet);
     }
+
+    /// <summary>Open for the remote player's death, with the seconds left until its deadline, as its plug-in sends it.</summary>
+    private string AllyOpens() => FromAlly(new Packet(Op.Open, allyKey, 0, allyGrave, default, allyDeadline - Time.realtimeSinceStartup));
 
     private static string Describe(Packet p) => $"{p.Op} key {p.Key} attempt {p.Attempt} grave {p.Grave} point {p.Point} time {p.Time:0.0}";
 
@@ -227,9 +230,9 @@ internal sealed class Program
         Player me = Player.m_localPlayer;
         string world = string.Join("\n", [
             $"Tester: {(me.IsDead() ? "dead" : "alive")} at {me.transform.position}, health {me.GetHealth():0.#}/{me.GetMaxHealth():0.#}, carries {Items(me.GetInventory())}",
-            .. UnityEngine.Object.FindObjectsOfType<TombStone>().Select(t => t.GetComponent<ZNetView>().GetZDO()).Where(z => z != null).Select(z =>
-                $"grave {z.m_uid} {ZNetScene.instance.GetPrefab(z.GetPrefab()).name} of {z.GetString(ZDOVars.s_ownerName, "nobody")} at {z.GetPosition()}: " +
-                Items(ZNetScene.instance.FindInstance(z.m_uid).GetComponent<Container>().GetInventory()))]);
+            .. UnityEngine.Object.FindObjectsOfType<TombStone>().Select(t => (t, z: t.GetComponent<ZNetView>().GetZDO())).Where(g => g.z != null).Select(g =>
+                $"grave {g.z.m_uid} {ZNetScene.instance.GetPrefab(g.z.GetPrefab()).name} of {g.z.GetString(ZDOVars.s_ownerName, "nobody")} at {g.z.GetPosition()}: " +
+                Items(g.t.GetComponent<Container>().GetInventory()))]);
         GameObject item = ObjectDB.instance.GetItemPrefab(ItemNames.Id);
         string ledger = Path.Combine(Paths.ConfigPath, nameof(RevivalStone));
         string[] files = Directory.Exists(ledger) ? Directory.GetFiles(ledger, "*", SearchOption.AllDirectories) : [];
