@@ -25,8 +25,9 @@ namespace Example;
 internal sealed class Program
 {
     private const float Frame = 0.1f;
-    private const string Usage = "usage: wait SECONDS | set SECTION KEY VALUE | show | die | press Use | click | chat on|off | " +
-        "give ITEM COUNT | ally die|open|withdraw";
+    private const string Usage = "usage: wait SECONDS | set SECTION KEY VALUE | show | die | press Use|AltUse | click | chat on|off | " +
+        "give ITEM COUNT | hit AMOUNT | goto X Z | aim X Z | skill NAME LEVEL | ally die|open|withdraw|start|finish|cancel|return|pay | " +
+        "ally goto X Z | ally stone on|off";
     /// <summary>The plug-in's RPC channel, as Plugin registers it on each peer.</summary>
     private const string Channel = "TorleLix_RS_v1";
     private const long HostSession = 1001, AllySession = 2002, TesterID = 101, AllyID = 202;
@@ -34,11 +35,15 @@ internal sealed class Program
     private readonly ZNetPeer ally;
     /// <summary>What the last command left on screen, by line name, and the packets already printed.</summary>
     private readonly Dictionary<string, string> seen = new();
-    private int printed;
+    private int printed, played;
+    private readonly HashSet<ParticleSystem> shown = new();
     /// <summary>The remote player's current death: the key and grave it sent, and its deadline.</summary>
     private long allyKey;
     private ZDOID allyGrave;
     private float allyDeadline;
+    /// <summary>The death key, attempt and grave of the last packet Ally sent or received, and the last Return and Charge it got.</summary>
+    private (long Key, long Attempt, ZDOID Grave) last;
+    private Packet returned, charge;
 
     private Program(Plugin plugin, ZNetPeer ally) { this.plugin = plugin; this.ally = ally; }
 
@@ -61,16 +66,20 @@ internal sealed class Program
         Plugin plugin = new GameObject("BepInEx_Manager", typeof(Plugin)).GetComponent<Plugin>();
         new ZDOMan(HostSession);
         GameObject main = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(Game), typeof(ZoneSystem),
-            typeof(Chat), typeof(GameCamera));
+            typeof(Chat));
+        Camera.main = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera)).GetComponent<Camera>();
         main.GetComponent<ZNet>().m_worldUID = 42;
         GameObject[] items = [Item("SurtlingCore", typeof(MeshFilter), typeof(MeshRenderer)), Item("Stone"), Item("Wood")];
         GameObject[] stations = new[] { "piece_workbench", "forge", "blackforge", "piece_artisanstation", "piece_magetable" }
             .Select(name => GameObject.Prefab(name, typeof(CraftingStation), typeof(ZNetView))).ToArray();
         GameObject[] prefabs =
         [
-            GameObject.Prefab("player", typeof(Player), typeof(ZNetView)),
-            GameObject.Prefab("Player_tombstone", typeof(TombStone), typeof(Container), typeof(ZNetView)), .. items, .. stations
+            GameObject.Prefab("player", typeof(Player), typeof(ZNetView), typeof(Collider)),
+            GameObject.Prefab("Player_tombstone", typeof(TombStone), typeof(Container), typeof(ZNetView), typeof(Collider)), .. items, .. stations
         ];
+        // A body's sphere is round its centre point; a grave's, a little smaller, is round the grave.
+        prefabs[0].GetComponent<Collider>().center = Vector3.up;
+        prefabs[1].GetComponent<Collider>().radius = 0.4f;
         ZNetScene scene = main.GetComponent<ZNetScene>();
         foreach (GameObject prefab in prefabs)
         {
@@ -149,9 +158,23 @@ internal sealed class Program
             case ["die"] when !me.IsDead():
                 me.OnDeath();
                 return Then("Tester died");
-            case ["press", "Use"]:
+            case ["press", "Use" or "AltUse"]:
+                if (words[1] == "AltUse") ZInput.Press("AltPlace");
                 ZInput.Press("Use");
-                return Then("pressed Use");
+                return Then("pressed " + words[1]);
+            case ["hit", var text] when float.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out float amount) && amount > 0:
+                me.OnDamaged(amount);
+                return Then($"Tester took {amount} damage");
+            case ["goto", var x, var z] when Point(x, z) is Vector3 point:
+                me.transform.position = point;
+                return Then($"Tester went to {point}");
+            // A body's or grave's centre is 1 m above the ground.
+            case ["aim", var x, var z] when Point(x, z) is Vector3 point:
+                me.m_lookDir = (point + Vector3.up - me.GetEyePoint()).normalized;
+                return Then($"Tester looks at {point + Vector3.up}");
+            case ["skill", var name, var text] when float.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out float level):
+                me.GetSkills().SetSkillLevel(name, level);
+                return Then($"Tester's {name} is {level}");
             case ["click"]:
                 Button button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy);
                 if (!button) return "no button shown";
@@ -168,7 +191,7 @@ internal sealed class Program
                 // of that session takes the remote player's items and the death key, and Open goes out.
                 ZDO body = ZDOMan.instance.GetZDO(ally.m_characterID);
                 body.Set(ZDOVars.s_dead, true); body.Set(ZDOVars.s_health, 0f);
-                ZDO grave = ZDOMan.instance.CreateNewZDO(body.GetPosition(), "Player_tombstone".GetStableHashCode(), AllySession);
+                ZDO grave = ZDOMan.instance.CreateNewZDO(body.GetPosition() + Vector3.up, "Player_tombstone".GetStableHashCode(), AllySession);
                 grave.Set(ZDOVars.s_ownerName, "Ally"); grave.Set(ZDOVars.s_owner, AllyID);
                 allyKey = Plugin.Nonce(); allyGrave = grave.m_uid;
                 allyDeadline = Time.realtimeSinceStartup + Plugin.Configs.Seconds.Value;
@@ -179,6 +202,28 @@ internal sealed class Program
                 return Then(AllyOpens());
             case ["ally", "withdraw"] when allyKey != 0:
                 return Then(FromAlly(new Packet(Op.Withdraw, allyKey)));
+            case ["ally", "goto", var x, var z] when Point(x, z) is Vector3 point:
+                ZDOMan.instance.GetZDO(ally.m_characterID).SetPosition(point);
+                return Then($"Ally went to {point}");
+            // As Ally's plug-in flags its body while it carries a Revival Stone.
+            case ["ally", "stone", "on" or "off"]:
+                ZDOMan.instance.GetZDO(ally.m_characterID).Set(Client.HasStone, words[2] == "on");
+                return Then($"Ally {(words[2] == "on" ? "carries" : "carries no")} Revival Stone");
+            case ["ally", "start"] when last.Key != 0:
+                return Then(FromAlly(new Packet(Op.Start, last.Key, 0, last.Grave)));
+            case ["ally", "finish" or "cancel"] when last.Key != 0:
+                return Then(FromAlly(new Packet(words[1] == "finish" ? Op.Finish : Op.Cancel, last.Key, last.Attempt)));
+            // As the game on Ally's machine does: the dead body goes, a living one appears at the
+            // returned point, and its plug-in tells the host it arrived.
+            case ["ally", "return"] when returned.Key != 0:
+                ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(ally.m_characterID));
+                ZDO living = ZDOMan.instance.CreateNewZDO(returned.Point, "player".GetStableHashCode(), AllySession);
+                living.Set(ZDOVars.s_playerID, AllyID); living.Set(ZDOVars.s_playerName, "Ally"); living.Set(ZDOVars.s_health, 100f);
+                ally.m_characterID = living.m_uid;
+                return Then($"Ally came back at {returned.Point}
+" + FromAlly(new Packet(Op.Arrived, returned.Key, returned.Attempt)));
+            case ["ally", "pay"] when charge.Key != 0:
+                return Then(FromAlly(new Packet(Op.Paid, charge.Key)));
             default:
                 return Usage;
         }
@@ -187,16 +232,34 @@ internal sealed class Program
     /// <summary>Hands a packet to the host as received from the remote peer.</summary>
     private string FromAlly(Packet packet)
     {
+        Remember(packet);
         ally.m_rpc.Deliver(Channel, new ZPackage(packet.Encode().GetArray()));
         return "Ally -> host: " + Describe(packet);
     }
+
+    /// <summary>Keeps what Ally's plug-in would keep of a packet it sent or received; Charge's attempt is the player charged.</summary>
+    private void Remember(Packet p)
+    {
+        if (p.Op == Op.Charge) { charge = p; return; }
+        if (p.Op == Op.Return) returned = p;
+        if (p.Key != last.Key) last = (p.Key, 0, ZDOID.None);
+        if (p.Attempt != 0) last.Attempt = p.Attempt;
+        if (p.Grave != ZDOID.None) last.Grave = p.Grave;
+    }
+
+    private static Vector3? Point(string x, string z) =>
+        float.TryParse(x, System.Globalization.CultureInfo.InvariantCulture, out float a) &&
+        float.TryParse(z, System.Globalization.CultureInfo.InvariantCulture, out float b) ? new Vector3(a, 0, b) : null;
 
     /// <summary>Open for the remote player's death, with the seconds left until its deadline, as its plug-in sends it.</summary>
     private string AllyOpens() => FromAlly(new Packet(Op.Open, allyKey, 0, allyGrave, default, allyDeadline - Time.realtimeSinceStartup));
 
     private static string Describe(Packet p) => $"{p.Op} key {p.Key} attempt {p.Attempt} grave {p.Grave} point {p.Point} time {p.Time:0.0}";
 
-    /// <summary>What a player would see change since the last command: the panel, dead or alive, and the packets sent to Ally.</summary>
+    /// <summary>
+    /// What a player would see change since the last command: the panel, what Tester aims at, dead
+    /// or alive, health, embers and sounds, and the packets sent to Ally.
+    /// </summary>
     private string Changes()
     {
         Player me = Player.m_localPlayer;
@@ -210,10 +273,23 @@ internal sealed class Program
             if (panel.GetComponentInChildren<Button>() is Button button) view += $" | button \"{button.GetComponentInChildren<Text>().text}\"";
             if (panel.GetComponentsInChildren<Image>().FirstOrDefault(i => i.name == "Progress") is Image fill) view += $" | bar {fill.rectTransform.anchorMax.x:P0}";
         }
+        me.FindHoverObject(out GameObject hover, out _);
+        string aimed = hover && hover.GetComponent<Hoverable>() is Hoverable target
+            ? System.Text.RegularExpressions.Regex.Replace(target.GetHoverText(), "<[^>]+>", "").Replace("\n", " | ") : "nothing";
         List<string> lines = [];
-        foreach (var (name, value) in new[] { ("panel", view), ("Tester", me.IsDead() ? "dead" : "alive") })
-            if (!seen.TryGetValue(name, out string last) || last != value) lines.Add($"{name}: {seen[name] = value}");
-        foreach (var (_, package) in ally.m_rpc.Sent.Skip(printed)) lines.Add("host -> Ally: " + Describe(Packet.Decode(new ZPackage(package.GetArray()))));
+        foreach (var (name, value) in new[] { ("panel", view), ("hover", aimed), ("Tester", me.IsDead() ? "dead" : "alive"),
+            ("health", $"{me.GetHealth():0.#}/{me.GetMaxHealth():0.#}") })
+            if (!seen.TryGetValue(name, out string before) || before != value) lines.Add($"{name}: {seen[name] = value}");
+        foreach (ParticleSystem particles in UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Where(p => p.emitted > 0 && shown.Add(p)))
+            lines.Add($"particles: {particles.emitted} {particles.name} at {particles.transform.position}");
+        foreach (var (clip, point, volume) in AudioSource.Played.Skip(played)) lines.Add($"sound: {clip.name} at {point}, volume {volume}");
+        played = AudioSource.Played.Count;
+        foreach (var (_, package) in ally.m_rpc.Sent.Skip(printed))
+        {
+            Packet packet = Packet.Decode(new ZPackage(package.GetArray()));
+            Remember(packet);
+            lines.Add("host -> Ally: " + Describe(packet));
+        }
         printed = ally.m_rpc.Sent.Count;
         return string.Join("\n", lines);
     }
@@ -230,6 +306,8 @@ internal sealed class Program
         Player me = Player.m_localPlayer;
         string world = string.Join("\n", [
             $"Tester: {(me.IsDead() ? "dead" : "alive")} at {me.transform.position}, health {me.GetHealth():0.#}/{me.GetMaxHealth():0.#}, carries {Items(me.GetInventory())}",
+            $"skills: {string.Join(", ", new[] { "Run", "Swords" }.Select(s => $"{s} {me.GetSkills().GetSkillLevel(s):0.##}"))}, " +
+                $"Revival Stones: {me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == ItemNames.Id).Sum(i => i.m_stack)}",
             .. UnityEngine.Object.FindObjectsOfType<TombStone>().Select(t => (t, z: t.GetComponent<ZNetView>().GetZDO())).Where(g => g.z != null).Select(g =>
                 $"grave {g.z.m_uid} {ZNetScene.instance.GetPrefab(g.z.GetPrefab()).name} of {g.z.GetString(ZDOVars.s_ownerName, "nobody")} at {g.z.GetPosition()}: " +
                 Items(g.t.GetComponent<Container>().GetInventory()))]);

@@ -91,7 +91,7 @@ public sealed class Player : Humanoid
         m_dead = true;
         SetHealth(0);
         GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_dead, true);
-        ragdoll = new GameObject("player_ragdoll", typeof(Ragdoll)).GetComponent<Ragdoll>();
+        ragdoll = new GameObject("player_ragdoll", typeof(Ragdoll), typeof(Collider)).GetComponent<Ragdoll>();
         ragdoll.transform.position = transform.position;
         if (m_inventory.NrOfItems() > 0)
         {
@@ -115,7 +115,10 @@ public sealed class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamaged(float damage) => SetHealth(GetHealth() - damage);
 
-    /// <summary>Casts from the eye along the look direction and takes the nearest hoverable or interactable hit.</summary>
+    /// <summary>
+    /// Casts from the eye along the look direction and takes the nearest hit but the player's own:
+    /// its hoverable or interactable object, if it has one, so a nearer body hides what lies behind.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
@@ -126,12 +129,9 @@ public sealed class Player : Humanoid
             Collider collider = m_raycastHoverHits[i].collider;
             if (!collider || collider.GetComponentInParent<Player>() == this) continue;
             Component target = collider.GetComponentInParent<Hoverable>() as Component ?? collider.GetComponentInParent<Interactable>() as Component;
-            if (target)
-            {
-                hover = target.gameObject;
-                hoverCreature = collider.GetComponentInParent<Character>();
-                return;
-            }
+            hover = target ? target.gameObject : null;
+            hoverCreature = collider.GetComponentInParent<Character>();
+            return;
         }
     }
 }
@@ -174,9 +174,12 @@ public sealed class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Player SpawnPlayer(Vector3 point)
     {
-        if (Player.m_localPlayer) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+        // The skills stay with the profile, as they were when the last body was left.
+        ZPackage skills = new();
+        if (Player.m_localPlayer) { Player.m_localPlayer.GetSkills().Save(skills); ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject); }
         Player player = Instantiate(ZNetScene.instance.GetPrefab("player"), point, Quaternion.identity).GetComponent<Player>();
         player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());
+        if (skills.Size() > 0) { skills.SetPos(0); player.GetSkills().Load(skills); }
         player.SetHealth(player.GetMaxHealth());
         return Player.m_localPlayer = player;
     }
@@ -390,7 +393,12 @@ public sealed class TextInput : MonoBehaviour
 
 public sealed class GameCamera : MonoBehaviour
 {
-    void Update() => UpdateMouseCapture();
+    /// <summary>The camera sits at the local player's eyes.</summary>
+    void Update()
+    {
+        if (Player.m_localPlayer) transform.position = Player.m_localPlayer.GetEyePoint();
+        UpdateMouseCapture();
+    }
 
     /// <summary>The game holds the mouse while it is played.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

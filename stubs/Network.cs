@@ -105,8 +105,12 @@ public sealed class ZNetView : MonoBehaviour
             zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", "").GetStableHashCode());
     }
 
-    /// <summary>The owner keeps the ZDO's position on the object's.</summary>
-    void Update() { if (IsOwner()) zdo.SetPosition(transform.position); }
+    /// <summary>The owner keeps the ZDO's position on the object's; another session's object follows its ZDO.</summary>
+    void Update()
+    {
+        if (IsOwner()) zdo.SetPosition(transform.position);
+        else if (IsValid()) transform.position = zdo.GetPosition();
+    }
 
     public void SetZDO(ZDO value) => zdo = value;
     public ZDO GetZDO() => zdo;
