@@ -220,8 +220,7 @@ internal sealed class Program
                 ZDO living = ZDOMan.instance.CreateNewZDO(returned.Point, "player".GetStableHashCode(), AllySession);
                 living.Set(ZDOVars.s_playerID, AllyID); living.Set(ZDOVars.s_playerName, "Ally"); living.Set(ZDOVars.s_health, 100f);
                 ally.m_characterID = living.m_uid;
-                return Then($"Ally came back at {returned.Point}
-" + FromAlly(new Packet(Op.Arrived, returned.Key, returned.Attempt)));
+                return Then($"Ally came back at {returned.Point}\n" + FromAlly(new Packet(Op.Arrived, returned.Key, returned.Attempt)));
             case ["ally", "pay"] when charge.Key != 0:
                 return Then(FromAlly(new Packet(Op.Paid, charge.Key)));
             default:

@@ -11,8 +11,6 @@ namespace RevivalStone.Tests;
 
 public sealed class WaitingTests : World
 {
-    private static Packet[] ToAlly() => ZNet.instance.GetPeers().Single().m_rpc.Sent.Select(s => Packet.Decode(new ZPackage(s.Package.GetArray()))).ToArray();
-
     [Fact]
     public void WaitingPlayerSeesPanelIsAdvertisedAndRespawnsOnUse()
     {

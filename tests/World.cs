@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -15,6 +16,9 @@ public abstract class World : IDisposable
     protected readonly string Folder = Directory.CreateTempSubdirectory("revivalstone").FullName;
 
     internal Example.Program Start() => Example.Program.Start(Folder);
+
+    /// <summary>The packets the host sent to the remote player, in order.</summary>
+    internal static Packet[] ToAlly() => ZNet.instance.GetPeers().Single().m_rpc.Sent.Select(s => Packet.Decode(new ZPackage(s.Package.GetArray()))).ToArray();
 
     public void Dispose()
     {
