@@ -96,14 +96,20 @@ internal sealed class Program
         game.m_playerProfile = new PlayerProfile(TesterID, "Tester");
         game.SpawnPlayer(Vector3.zero);
         // The remote player's body is a ZDO of its peer's session; the scene shows it as an object.
-        ZDO body = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), "player".GetStableHashCode(), AllySession);
-        body.Set(ZDOVars.s_playerID, AllyID); body.Set(ZDOVars.s_playerName, "Ally"); body.Set(ZDOVars.s_health, 100f);
-        ZNetPeer ally = new ZNetPeer { m_uid = AllySession, m_characterID = body.m_uid };
+        ZNetPeer ally = new ZNetPeer { m_uid = AllySession, m_characterID = AllyBody(new Vector3(3, 0, 0)) };
         main.GetComponent<ZNet>().OnNewConnection(ally);
         Program world = new Program(plugin, ally);
         Time.Step(Frame);
         world.Changes();
         return world;
+    }
+
+    /// <summary>A living body of the remote player, a ZDO of its peer's session at the point.</summary>
+    private static ZDOID AllyBody(Vector3 point)
+    {
+        ZDO body = ZDOMan.instance.CreateNewZDO(point, "player".GetStableHashCode(), AllySession);
+        body.Set(ZDOVars.s_playerID, AllyID); body.Set(ZDOVars.s_playerName, "Ally"); body.Set(ZDOVars.s_health, 100f);
+        return body.m_uid;
     }
 
     private static GameObject Item(string name, params Type[] model)
@@ -143,7 +149,7 @@ internal sealed class Program
         Player me = Player.m_localPlayer;
         switch (words)
         {
-            case ["wait", var text] when float.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out float seconds) && seconds >= 0:
+            case ["wait", var text] when Number(text) is float seconds && seconds >= 0:
                 int frames = (int)Math.Round(seconds / Frame);
                 for (int i = 0; i < frames; i++) Time.Step(Frame);
                 return $"waited {frames} frames, now {Time.realtimeSinceStartup:0.0} s";
@@ -162,7 +168,7 @@ internal sealed class Program
                 if (words[1] == "AltUse") ZInput.Press("AltPlace");
                 ZInput.Press("Use");
                 return Then("pressed " + words[1]);
-            case ["hit", var text] when float.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out float amount) && amount > 0:
+            case ["hit", var text] when Number(text) is float amount && amount > 0:
                 me.OnDamaged(amount);
                 return Then($"Tester took {amount} damage");
             case ["goto", var x, var z] when Point(x, z) is Vector3 point:
@@ -172,7 +178,7 @@ internal sealed class Program
             case ["aim", var x, var z] when Point(x, z) is Vector3 point:
                 me.m_lookDir = (point + Vector3.up - me.GetEyePoint()).normalized;
                 return Then($"Tester looks at {point + Vector3.up}");
-            case ["skill", var name, var text] when float.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out float level):
+            case ["skill", var name, var text] when Number(text) is float level:
                 me.GetSkills().SetSkillLevel(name, level);
                 return Then($"Tester's {name} is {level}");
             case ["click"]:
@@ -217,9 +223,7 @@ internal sealed class Program
             // returned point, and its plug-in tells the host it arrived.
             case ["ally", "return"] when returned.Key != 0:
                 ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(ally.m_characterID));
-                ZDO living = ZDOMan.instance.CreateNewZDO(returned.Point, "player".GetStableHashCode(), AllySession);
-                living.Set(ZDOVars.s_playerID, AllyID); living.Set(ZDOVars.s_playerName, "Ally"); living.Set(ZDOVars.s_health, 100f);
-                ally.m_characterID = living.m_uid;
+                ally.m_characterID = AllyBody(returned.Point);
                 return Then($"Ally came back at {returned.Point}\n" + FromAlly(new Packet(Op.Arrived, returned.Key, returned.Attempt)));
             case ["ally", "pay"] when charge.Key != 0:
                 return Then(FromAlly(new Packet(Op.Paid, charge.Key)));
@@ -246,9 +250,13 @@ internal sealed class Program
         if (p.Grave != ZDOID.None) last.Grave = p.Grave;
     }
 
-    private static Vector3? Point(string x, string z) =>
-        float.TryParse(x, System.Globalization.CultureInfo.InvariantCulture, out float a) &&
-        float.TryParse(z, System.Globalization.CultureInfo.InvariantCulture, out float b) ? new Vector3(a, 0, b) : null;
+    private static float? Number(string text) =>
+        float.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out float value) ? value : null;
+
+    private static Vector3? Point(string x, string z) => Number(x) is float a && Number(z) is float b ? new Vector3(a, 0, b) : null;
+
+    /// <summary>A text as shown, without its rich-text tags.</summary>
+    private static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", "");
 
     /// <summary>Open for the remote player's death, with the seconds left until its deadline, as its plug-in sends it.</summary>
     private string AllyOpens() => FromAlly(new Packet(Op.Open, allyKey, 0, allyGrave, default, allyDeadline - Time.realtimeSinceStartup));
@@ -268,13 +276,13 @@ internal sealed class Program
         if (panel && panel.activeSelf)
         {
             view = string.Join(" | ", panel.GetComponentsInChildren<Text>().Where(t => t.transform.parent == panel.transform)
-                .Select(t => System.Text.RegularExpressions.Regex.Replace(t.text, "<[^>]+>", "")));
+                .Select(t => Plain(t.text)));
             if (panel.GetComponentInChildren<Button>() is Button button) view += $" | button \"{button.GetComponentInChildren<Text>().text}\"";
             if (panel.GetComponentsInChildren<Image>().FirstOrDefault(i => i.name == "Progress") is Image fill) view += $" | bar {fill.rectTransform.anchorMax.x:P0}";
         }
         me.FindHoverObject(out GameObject hover, out _);
         string aimed = hover && hover.GetComponent<Hoverable>() is Hoverable target
-            ? System.Text.RegularExpressions.Regex.Replace(target.GetHoverText(), "<[^>]+>", "").Replace("\n", " | ") : "nothing";
+            ? Plain(target.GetHoverText()).Replace("\n", " | ") : "nothing";
         List<string> lines = [];
         foreach (var (name, value) in new[] { ("panel", view), ("hover", aimed), ("Tester", me.IsDead() ? "dead" : "alive"),
             ("health", $"{me.GetHealth():0.#}/{me.GetMaxHealth():0.#}") })
