@@ -29,12 +29,7 @@ public sealed class RitualTests : World
         world.Run("skill Run 50");
         world.Run("give Wood 5");
         world.Run("die");
-        world.Run("ally stone on");
-        world.Run("ally goto 1 0");
-        world.Run("ally start");
-        world.Run("wait 5");
-        world.Run("ally finish");
-        returned = world.Run("wait 0.5");
+        returned = AllyRevivesTester(world);
         return world;
     }
 

@@ -20,6 +20,16 @@ public abstract class World : IDisposable
     /// <summary>The packets the host sent to the remote player, in order.</summary>
     internal static Packet[] ToAlly() => ZNet.instance.GetPeers().Single().m_rpc.Sent.Select(s => Packet.Decode(new ZPackage(s.Package.GetArray()))).ToArray();
 
+    /// <summary>Hands a packet to the plug-in as received over the remote peer's connection.</summary>
+    internal static void FromAlly(Packet p) => ZNet.instance.GetPeers().Single().m_rpc.Deliver("TorleLix_RS_v1", new ZPackage(p.Encode().GetArray()));
+
+    /// <summary>Ally, carrying a stone, performs the ritual at dead Tester's grave; returns what the return printed.</summary>
+    internal static string AllyRevivesTester(Example.Program world)
+    {
+        foreach (string line in new[] { "ally stone on", "ally goto 1 0", "ally start", "wait 5", "ally finish" }) world.Run(line);
+        return world.Run("wait 0.5");
+    }
+
     public void Dispose()
     {
         new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
