@@ -29,7 +29,7 @@ internal sealed class Program
         "give ITEM COUNT | hit AMOUNT | goto X Z | aim X Z | skill NAME LEVEL | ally die|open|withdraw|start|finish|cancel|return|pay | " +
         "ally goto X Z | ally stone on|off";
     /// <summary>The plug-in's RPC channel, as Plugin registers it on each peer.</summary>
-    private const string Channel = "TorleLix_RS_v1";
+    internal const string Channel = "TorleLix_RS_v1";
     private const long HostSession = 1001, AllySession = 2002, TesterID = 101, AllyID = 202;
     private readonly Plugin plugin;
     private readonly ZNetPeer ally;

@@ -31,7 +31,7 @@ public sealed class ChannelTests : World
         Example.Program world = Start();
         ZDO body = ZDOMan.instance.GetZDO(ZNet.instance.GetPeers().Single().m_characterID);
         body.Set(ZDOVars.s_dead, true);
-        ZDO grave = ZDOMan.instance.CreateNewZDO(body.GetPosition() + Vector3.up, "Player_tombstone".GetStableHashCode(), ZDOMan.GetSessionID());
+        ZDO grave = ZDOMan.instance.CreateNewZDO(body.GetPosition() + Vector3.up, GraveRules.Normal.GetStableHashCode(), ZDOMan.GetSessionID());
         grave.Set(ZDOVars.s_owner, 202L);
         grave.Set(Client.Mark, 7L);
         FromAlly(new Packet(Op.Open, 7, 0, grave.m_uid, default, 60));

@@ -21,7 +21,7 @@ public abstract class World : IDisposable
     internal static Packet[] ToAlly() => ZNet.instance.GetPeers().Single().m_rpc.Sent.Select(s => Packet.Decode(new ZPackage(s.Package.GetArray()))).ToArray();
 
     /// <summary>Hands a packet to the plug-in as received over the remote peer's connection.</summary>
-    internal static void FromAlly(Packet p) => ZNet.instance.GetPeers().Single().m_rpc.Deliver("TorleLix_RS_v1", new ZPackage(p.Encode().GetArray()));
+    internal static void FromAlly(Packet p) => ZNet.instance.GetPeers().Single().m_rpc.Deliver(Example.Program.Channel, new ZPackage(p.Encode().GetArray()));
 
     /// <summary>Ally, carrying a stone, performs the ritual at dead Tester's grave; returns what the return printed.</summary>
     internal static string AllyRevivesTester(Example.Program world)
