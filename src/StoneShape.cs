@@ -31,15 +31,15 @@ internal static class StoneShape
         var values = new (float x, float y, float z)[Sides * Radius.Length + 2];
         values[0] = (0, 0, 1);
         values[values.Length - 1] = (0, 0, -1);
-        for (int ring = 0; ring < Sides; ++ring)
+        for (int side = 0; side < Sides; ++side)
         {
-            double angle = Math.PI * 2 * ring / Sides;
+            double angle = Math.PI * 2 * side / Sides;
             float c = (float)Math.Cos(angle), s = (float)Math.Sin(angle);
-            for (int column = 0; column < Radius.Length; ++column)
+            for (int ring = 0; ring < Radius.Length; ++ring)
             {
-                // For example, side 0 of the middle column gets a radius of 86/256 × 1 ≈ 0.336.
-                float r = Outline[ring] / 256f * Radius[column];
-                values[1 + column * Sides + ring] = (r * c, r * s, Depth[column]);
+                // For example, side 0 of the middle ring gets a radius of 86/256 × 1 ≈ 0.336.
+                float r = Outline[side] / 256f * Radius[ring];
+                values[1 + ring * Sides + side] = (r * c, r * s, Depth[ring]);
             }
         }
         return values;
@@ -56,7 +56,7 @@ internal static class StoneShape
 
     internal static int[] Triangles()
     {
-        int sky = 1 + Sides * Radius.Length;
+        int back = 1 + Sides * Radius.Length;
         // Each side has one front apex triangle, four quads of two triangles and one back apex
         // triangle: ten triangles, or 30 indices, matching 5 × 6.
         int[] indices = new int[Sides * Radius.Length * 6];
@@ -69,19 +69,19 @@ internal static class StoneShape
             indices[i++] = c;
         }
 
-        for (int down = 0; down < Sides; ++down)
+        for (int side = 0; side < Sides; ++side)
         {
             // b wraps to the first side after the last, closing each ring.
-            int a = 1 + down, b = 1 + (down + 1) % Sides;
+            int a = 1 + side, b = 1 + (side + 1) % Sides;
             Triangle(0, a, b);
-            for (int column = 1; column < Radius.Length; ++column)
+            for (int ring = 1; ring < Radius.Length; ++ring)
             {
                 Triangle(a, a + Sides, b);
                 Triangle(b, a + Sides, b + Sides);
                 a += Sides; b += Sides;
             }
             // Uses the reverse vertex order of the front apex triangle.
-            Triangle(sky, b, a);
+            Triangle(back, b, a);
         }
         return indices;
     }

@@ -77,13 +77,13 @@ namespace RevivalStone {
             for (var triangle = 0; triangle < triangles.Length; triangle += 3) {
                 // A triangle counts as back-facing when the depths of its corners sum below zero;
                 // for example, 0.5, -0.2 and -0.4 sum to -0.1.
-                var back = points[triangles[triangle]].Item3 + points[triangles[triangle + 1]].Item3 +
-                           points[triangles[triangle + 2]].Item3 < 0f;
+                var back = points[triangles[triangle]].z + points[triangles[triangle + 1]].z +
+                           points[triangles[triangle + 2]].z < 0f;
                 for (var i = triangle; i < triangle + 3; i++) {
                     var p = points[triangles[i]];
-                    vertices[i] = new Vector3(p.Item1 * 0.3f, p.Item2 * 0.3f, p.Item3 * 0.066f);
-                    var texel = StoneShape.UV(p.Item1, p.Item2, back);
-                    uv[i] = new Vector2(texel.Item1, texel.Item2);
+                    vertices[i] = new Vector3(p.x * 0.3f, p.y * 0.3f, p.z * 0.066f);
+                    var texel = StoneShape.UV(p.x, p.y, back);
+                    uv[i] = new Vector2(texel.u, texel.v);
                     // Rewriting the index in place is safe because this entry was already read
                     // above, and each corner becomes its own vertex.
                     triangles[i] = i;
