@@ -94,7 +94,8 @@ namespace RevivalStone {
         /// A grant must arrive within 8 s after Finish, and a granted victim then has 45 s to
         /// return.
         /// </summary>
-        const double Latitude=8,DeliveryLimit=45;
+        internal const double Latitude=8;
+        const double DeliveryLimit=45;
         internal readonly long Victim;
         internal readonly double Deadline;
         internal long Helper{get;private set;}

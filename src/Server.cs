@@ -89,7 +89,7 @@ internal sealed partial class Server
     {
         ZDO grave = ZDOMan.instance.GetZDO(d.Grave);
         point = grave?.GetPosition() ?? default;
-        return grave != null && GraveRules.Allowed(grave.GetPrefab()) && grave.GetLong("TorleLix_RS_death", 0L) == d.Key
+        return grave != null && GraveRules.Allowed(grave.GetPrefab()) && grave.GetLong(Client.Mark, 0L) == d.Key
             && grave.GetLong(ZDOVars.s_owner, 0L) == d.Owner;
     }
 
@@ -143,7 +143,7 @@ internal sealed partial class Server
     {
         UnityEngine.Vector3 point = helper.GetPosition();
         float health = helper.GetFloat(ZDOVars.s_health, 1f);
-        if (!Rules.Eligible(d.State.Victim, helper.GetOwner(), !Dead(helper), helper.GetBool("TorleLix_RS_carried", false),
+        if (!Rules.Eligible(d.State.Victim, helper.GetOwner(), !Dead(helper), helper.GetBool(Client.HasStone, false),
                 UnityEngine.Vector3.Distance(point, grave), Plugin.Configs.Range.Value)) return false;
         if (starting)
         {
@@ -216,7 +216,7 @@ internal sealed partial class Server
                 // window.Finish, and a later or invalid Finish interrupts the attempt.
                 if (peer == window.Helper && p.Attempt == window.Attempt && !window.Granted)
                 {
-                    if (Plugin.Now > window.Finish + 8.0 || !Valid(d, peer, false)) { Interrupt(d); break; }
+                    if (Plugin.Now > window.Finish + Window.Latitude || !Valid(d, peer, false)) { Interrupt(d); break; }
                     if (window.Grant(peer, p.Attempt, Plugin.Now, true))
                     {
                         // The victim is sent the grave position that ReadHelper last stored in
@@ -293,7 +293,7 @@ internal sealed partial class Server
             if (w.Granted) { if (RecordReturn(d)) Close(d, true); continue; }
             if (!Plugin.Configs.Enabled.Value || !Waiting(d)) { Close(d); continue; }
             // The same 8 s grace as Finish applies to a helper who never sends one.
-            if (w.Helper != 0L && (Plugin.Now > w.Finish + 8.0 || !Valid(d, w.Helper, false))) Interrupt(d);
+            if (w.Helper != 0L && (Plugin.Now > w.Finish + Window.Latitude || !Valid(d, w.Helper, false))) Interrupt(d);
             // Adverts repeat every 3 s with the seconds left. For example, Deadline 130 at Now 100
             // sends 30.
             if (Plugin.Now >= d.Advertise) { d.Advertise = Plugin.Now + 3; Broadcast(new Packet(Op.Available, d.Key, 0L, d.Grave, default, (float)(w.Deadline - Plugin.Now))); }

@@ -40,8 +40,8 @@ internal sealed class Settings
         Locked = Bind("General", "LockConfiguration", true, "Enforce server presentation settings too. Gameplay always uses server rules.", null, file);
         // Bound without the admin attribute, so each machine controls its own logging.
         Debug = file.Bind("General", "DebugLogging", false, "Log local revival events and sample grave hover hits once per second during rescue windows.");
-        Seconds = Bind("Revival", "WindowSeconds", 120, "Seconds from death to receive a revival. Allow time for travel and the ritual.", R(5, 900), file);
-        Ritual = Bind("Revival", "RitualSeconds", 5, "Seconds spent at the grave. Always at least one second shorter than the window.", R(1, 60), file);
+        Seconds = Bind("Revival", "WindowSeconds", 120, "Seconds from death to receive a revival. Allow time for travel and the ritual.", R(5, Rules.MaxWindow), file);
+        Ritual = Bind("Revival", "RitualSeconds", 5, "Seconds spent at the grave. Always at least one second shorter than the window.", R(1, Rules.MaxRitual), file);
         Percent = Bind("Revival", "HealthPercent", 25, "Health on return as a percentage of maximum health at spawn. Minimum 1 HP.", R(1, 100), file);
         Range = Bind("Revival", "DistanceMetres", 3, "Stay within this many metres of the grave. Normal targeting range still applies.", R(1, 10), file);
         Skills = Bind("Revival", "PreventSkillLoss", true, "Restore pre-death skill progress only after a successful revival.", null, file);

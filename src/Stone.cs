@@ -90,7 +90,7 @@ internal static class Stone
         icon.filterMode = FilterMode.Point;
         // The sprite has a centred pivot and 800 pixels per unit.
         Sprite sprite = Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(.5f, .5f), 800);
-        item = new CustomItem("RevivalStone", "SurtlingCore", new ItemConfig
+        item = new CustomItem(ItemNames.Id, "SurtlingCore", new ItemConfig
         {
             Name = "$rs_stone", Description = "$rs_lore", Icons = new[] { sprite }, StackSize = settings.Stack.Value, Amount = 1, Weight = 1,
             CraftingStation = Rules.Prefab(settings.Bench.Value), MinStationLevel = settings.Level.Value,
@@ -127,5 +127,5 @@ internal static class Stone
     /// Returns the first non-empty stack whose drop prefab is named RevivalStone, or null.
     /// </summary>
     internal static ItemDrop.ItemData Find(Player p) => p.GetInventory().GetAllItems()
-        .FirstOrDefault(i => i.m_stack > 0 && i.m_dropPrefab && i.m_dropPrefab.name == "RevivalStone");
+        .FirstOrDefault(i => i.m_stack > 0 && i.m_dropPrefab && i.m_dropPrefab.name == ItemNames.Id);
 }

@@ -18,12 +18,12 @@ namespace RevivalStone {
         /// <summary>
         /// Default expiry for instances not set up by Create is 960 seconds from now.
         /// </summary>
-        private void Awake() { expiry = Plugin.Now + 900d + 60d; }
+        private void Awake() { expiry = Plugin.Now + Rules.MaxWindow + 60d; }
 
         internal static void Register() {
             if (prefab) return;
             var manager = PrefabManager.Instance;
-            var clone = manager.CreateClonedPrefab("RevivalStone_EmptyGrave", "Player_tombstone");
+            var clone = manager.CreateClonedPrefab(GraveRules.Temporary, GraveRules.Normal);
             if (!clone || !clone.GetComponent<TombStone>() || !clone.GetComponent<ZNetView>() ||
                 !clone.GetComponent<Container>()) {
                 Plugin.Warn("Empty-grave prefab unavailable. Falling back to normal respawn for empty deaths.");
@@ -40,7 +40,7 @@ namespace RevivalStone {
 
         internal static ZDOID Create(Player player, Vector3 point, long profile, long key, double deadline) {
             if (!prefab || !ZNetScene.instance ||
-                ZNetScene.instance.GetPrefab("RevivalStone_EmptyGrave") != prefab) return ZDOID.None;
+                ZNetScene.instance.GetPrefab(GraveRules.Temporary) != prefab) return ZDOID.None;
             var instance = Instantiate(prefab, point, player.transform.rotation);
             var lifetime = instance.GetComponent<TemporaryGrave>();
             // The instance is flagged retired during setup, so if the checks below fail it stays
