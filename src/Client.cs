@@ -114,20 +114,20 @@ internal sealed class Client : IDisposable
     {
       // Dying ends any ritual this player was channeling, and the server is told via `Cancel`.
       client.Abort();
-      var escape = new Fallen
+      var fallen = new Fallen
       {
         Profile = Me.GetPlayerID(),
         RegistrationLimit = Plugin.Now + 10,
         Deadline = Plugin.Now + Plugin.Configs.Seconds.Value
       };
-      escape.EmptyAtDeath = Me.GetInventory().NrOfItems() == 0;
+      fallen.EmptyAtDeath = Me.GetInventory().NrOfItems() == 0;
       // With an empty inventory, vanilla may leave no grave, so the body's point is kept for a
       // temporary grave; otherwise `Point` later comes from the `Return` packet.
-      if (escape.EmptyAtDeath) escape.Point = Me.GetCenterPoint();
+      if (fallen.EmptyAtDeath) fallen.Point = Me.GetCenterPoint();
       // Saved in the prefix, before the original OnDeath body runs; `Spawned` reloads this
       // snapshot.
-      if (Plugin.Configs.Skills.Value) { escape.Skills = new(); Me.GetSkills().Save(escape.Skills); }
-      client.fallen = escape;
+      if (Plugin.Configs.Skills.Value) { fallen.Skills = new(); Me.GetSkills().Save(fallen.Skills); }
+      client.fallen = fallen;
       client.dying = true;
     }
     catch (Exception exception) { Plugin.Error(exception); }
@@ -175,33 +175,33 @@ internal sealed class Client : IDisposable
     var client = Plugin.Local;
     if (client == null || __instance != Me || !client.dying || client.fallen == null) return;
     client.dying = false;
-    var escape = client.fallen;
-    // If no respawn request came during death, there is nothing to delay and the escape is
+    var fallen = client.fallen;
+    // If no respawn request came during death, there is nothing to delay and the record is
     // dropped.
-    if (!escape.Delayed) { client.fallen = null; return; }
-    if (GraveRules.NeedsMarker(escape.EmptyAtDeath, escape.SawSetup, escape.Grave))
+    if (!fallen.Delayed) { client.fallen = null; return; }
+    if (GraveRules.NeedsMarker(fallen.EmptyAtDeath, fallen.SawSetup, fallen.Grave))
     {
       try
       {
-        escape.Grave = TemporaryGrave.Create(__instance, escape.Point, escape.Profile,
-          escape.Key, escape.Deadline);
-        escape.Temporary = escape.Grave != ZDOID.None;
+        fallen.Grave = TemporaryGrave.Create(__instance, fallen.Point, fallen.Profile,
+          fallen.Key, fallen.Deadline);
+        fallen.Temporary = fallen.Grave != ZDOID.None;
       }
       catch (Exception exception) { Plugin.Error(exception); }
     }
     // Without any grave no helper can act, so a normal respawn is requested 10 s later.
-    if (escape.Grave == ZDOID.None) client.Respawn(false, 10);
+    if (fallen.Grave == ZDOID.None) client.Respawn(false, 10);
   }
 
   private void Withdraw()
   {
-    var escape = fallen;
+    var fallen = this.fallen;
     // Cleared before the request, so re-entry through the `Delay` patch finds nothing left to
     // withdraw.
-    fallen = null;
-    if (escape == null) return;
-    if (escape.Temporary) TemporaryGrave.Retire(escape.Grave, escape.Key);
-    Plugin.Request(new(Op.Withdraw, escape.Key, 0, default, default, 0));
+    this.fallen = null;
+    if (fallen == null) return;
+    if (fallen.Temporary) TemporaryGrave.Retire(fallen.Grave, fallen.Key);
+    Plugin.Request(new(Op.Withdraw, fallen.Key, 0, default, default, 0));
   }
 
   /// <summary>
@@ -225,8 +225,8 @@ internal sealed class Client : IDisposable
   [HarmonyPatch(typeof(GameCamera), "UpdateMouseCapture"), HarmonyPostfix]
   private static void ShowCursor()
   {
-    var escape = Plugin.Local?.fallen;
-    if (escape != null && !escape.Returning)
+    var fallen = Plugin.Local?.fallen;
+    if (fallen != null && !fallen.Returning)
     {
       // While waiting, the cursor is freed so the panel's respawn button can be clicked.
       Cursor.lockState = CursorLockMode.None;
@@ -238,27 +238,27 @@ internal sealed class Client : IDisposable
   private static bool ChooseSpawn(ref Vector3 __0, ref bool __1, ref bool __result)
   {
     var client = Plugin.Local;
-    var escape = client?.fallen;
-    if (escape == null || !escape.Returning) return true;
-    escape.Placed = false;
+    var fallen = client?.fallen;
+    if (fallen == null || !fallen.Returning) return true;
+    fallen.Placed = false;
     // An expired window or a different profile falls back to vanilla spawn selection.
-    if (Plugin.Now >= escape.SpawnLimit || Game.instance.GetPlayerProfile().GetPlayerID() != escape.Profile)
+    if (Plugin.Now >= fallen.SpawnLimit || Game.instance.GetPlayerProfile().GetPlayerID() != fallen.Profile)
     {
       client.Withdraw();
       return true;
     }
     // Setting the reference position makes the grave area load. Until it is ready, the method
     // returns false with `__result` false, so the spawn search fails and is retried.
-    ZNet.instance.SetReferencePosition(escape.Point);
+    ZNet.instance.SetReferencePosition(fallen.Point);
     __result = false;
     __1 = false;
-    if (!ZNetScene.instance || !ZNetScene.instance.IsAreaReady(escape.Point)) return false;
-    if (Placement.TryFind(escape.Point, Floor, Clear, out var target))
+    if (!ZNetScene.instance || !ZNetScene.instance.IsAreaReady(fallen.Point)) return false;
+    if (Placement.TryFind(fallen.Point, Floor, Clear, out var target))
     {
       __0 = target;
       // Returning false skips the original method, and `Placed` lets `Spawned` confirm the spot
       // came from here.
-      escape.Placed = __result = true;
+      fallen.Placed = __result = true;
       return false;
     }
     client.Withdraw();
@@ -285,37 +285,37 @@ internal sealed class Client : IDisposable
   private static void Spawned(Player __result)
   {
     var client = Plugin.Local;
-    var escape = client?.fallen;
-    if (escape == null || !__result) return;
+    var fallen = client?.fallen;
+    if (fallen == null || !__result) return;
     // Any mismatch, including landing more than 5 m from the grave point, abandons the revival.
-    if (!escape.Placed || !escape.Returning || Plugin.Now >= escape.SpawnLimit ||
-      escape.Profile != __result.GetPlayerID() ||
-      Vector3.Distance(escape.Point, __result.transform.position) > 5)
+    if (!fallen.Placed || !fallen.Returning || Plugin.Now >= fallen.SpawnLimit ||
+      fallen.Profile != __result.GetPlayerID() ||
+      Vector3.Distance(fallen.Point, __result.transform.position) > 5)
     {
       client.Withdraw();
       return;
     }
     // `fallen` is cleared before `Arrived` is sent, so later respawn hooks ignore this player.
     client.fallen = null;
-    Plugin.Request(new(Op.Arrived, escape.Key, escape.Attempt));
-    if (escape.Temporary) TemporaryGrave.Retire(escape.Grave, escape.Key);
+    Plugin.Request(new(Op.Arrived, fallen.Key, fallen.Attempt));
+    if (fallen.Temporary) TemporaryGrave.Retire(fallen.Grave, fallen.Key);
     try
     {
       __result.SetHealth(Rules.Health(__result.GetMaxHealth(), Plugin.Configs.Percent.Value));
-      if (escape.Skills != null && Plugin.Configs.Skills.Value)
+      if (fallen.Skills != null && Plugin.Configs.Skills.Value)
       {
-        escape.Skills.SetPos(0);
-        __result.GetSkills().Load(escape.Skills);
+        fallen.Skills.SetPos(0);
+        __result.GetSkills().Load(fallen.Skills);
       }
       client.Tell("The flame has called you back.");
       // Gear is taken only from a real grave that still carries this key and owner and is not in
       // use; otherwise the player is told to collect it.
-      if (escape.Temporary || !Plugin.Configs.Loot.Value) return;
-      var grave = ZNetScene.instance.FindInstance(escape.Grave);
+      if (fallen.Temporary || !Plugin.Configs.Loot.Value) return;
+      var grave = ZNetScene.instance.FindInstance(fallen.Grave);
       var container = grave ? grave.GetComponent<Container>() : null;
-      var zdo = ZDOMan.instance.GetZDO(escape.Grave);
-      if (!container || zdo == null || zdo.GetLong(Mark, 0) != escape.Key ||
-        zdo.GetLong(ZDOVars.s_owner, 0) != escape.Profile || container.IsInUse() ||
+      var zdo = ZDOMan.instance.GetZDO(fallen.Grave);
+      if (!container || zdo == null || zdo.GetLong(Mark, 0) != fallen.Key ||
+        zdo.GetLong(ZDOVars.s_owner, 0) != fallen.Profile || container.IsInUse() ||
         !container.TakeAll(__result)) client.Tell("Revived. Gather your gear at the grave.");
     }
     catch (Exception exception) { Plugin.Error(exception); client.Tell("Revived. Check your grave for gear."); }
@@ -450,22 +450,22 @@ internal sealed class Client : IDisposable
         offers.Remove(key);
     }
 
-    var escape = fallen;
-    if (escape != null && !escape.Returning && !dying)
+    var fallen = this.fallen;
+    if (fallen != null && !fallen.Returning && !dying)
     {
       // Being alive again while still waiting means the player came back another way, so the offer
       // is withdrawn.
       if (Me && !Me.IsDead()) Withdraw();
-      else if (!Plugin.Configs.Enabled.Value || Plugin.Now >= escape.Deadline ||
-        (!escape.Accepted && Plugin.Now >= escape.RegistrationLimit) ||
-        (escape.Shortcut.Pressed(RespawnInput.Typing(), ZInput.GetButton("Use"),
+      else if (!Plugin.Configs.Enabled.Value || Plugin.Now >= fallen.Deadline ||
+        (!fallen.Accepted && Plugin.Now >= fallen.RegistrationLimit) ||
+        (fallen.Shortcut.Pressed(RespawnInput.Typing(), ZInput.GetButton("Use"),
           ZInput.GetButtonDown("Use")))) Respawn(false);
-      else if (!escape.Accepted && Plugin.Now >= escape.Retry)
+      else if (!fallen.Accepted && Plugin.Now >= fallen.Retry)
       {
         // `Open` is resent every 0.65 s with the seconds left until `Deadline`, until `Accepted`.
-        escape.Retry = Plugin.Now + 0.65;
-        Plugin.Request(new(Op.Open, escape.Key, 0, escape.Grave, default,
-          (float)(escape.Deadline - Plugin.Now)));
+        fallen.Retry = Plugin.Now + 0.65;
+        Plugin.Request(new(Op.Open, fallen.Key, 0, fallen.Grave, default,
+          (float)(fallen.Deadline - Plugin.Now)));
       }
     }
 
@@ -505,8 +505,7 @@ internal sealed class Client : IDisposable
 
   internal void Draw()
   {
-    var escape = fallen;
-    if (escape != null && !escape.Returning)
+    if (fallen != null && !fallen.Returning)
     {
       panel.Wait(fallen.Deadline - Plugin.Now, Plugin.Configs.ShowTime, RespawnNormally);
       return;
@@ -556,7 +555,7 @@ internal sealed class Client : IDisposable
     code.InsertRange(rayIndex + 1,
     [
       new(System.Reflection.Emit.OpCodes.Ldarg_0),
-      new(System.Reflection.Emit.OpCodes.Ldfld, ((System.Reflection.FieldInfo)code[hits].operand)),
+      new(System.Reflection.Emit.OpCodes.Ldfld, code[hits].operand),
       new(System.Reflection.Emit.OpCodes.Ldarg_0),
       new(System.Reflection.Emit.OpCodes.Call, typeof(Client).GetMethod(nameof(FilterHits),
         System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
