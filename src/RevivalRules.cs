@@ -51,7 +51,7 @@ namespace RevivalStone {
                 object value=focused!=null?focused.GetValue(modern):null;
                 // Any result other than an explicit false counts as typing, so a field without a
                 // readable isFocused blocks the shortcut.
-                return !(value is bool && !(bool)value);
+                return value is not false;
             }
             return false;
         }
@@ -155,7 +155,7 @@ namespace RevivalStone {
         }
     }
 
-    // One file means at most one uncertain stonecut per human account. Malformed, zero or
+    // One file means at most one uncertain stone charge per human account. Malformed, zero or
     // unacknowledged values are restored as blockers; a failed blocker write retries the disk
     // operation without returning data that could not be restored after a crash.
     internal sealed class Ledger {
@@ -208,7 +208,7 @@ namespace RevivalStone {
                 // The id is written to a temporary name first and then moved into place, so the
                 // .due file is not left half-written.
                 System.IO.File.WriteAllText(temp,id.ToString());
-                System.IO.File.Move(path+".tmp",path);
+                System.IO.File.Move(temp,path);
                 unsaved.Remove(player);
             } catch (Exception e) when (e is System.IO.IOException||e is UnauthorizedAccessException) {
                 report?.Invoke(e);

@@ -16,7 +16,7 @@ namespace RevivalStone;
 
 // State lives on the server and is never trusted from other peers. Clients
 // receive compact advertisements of still-valid graves.
-internal sealed partial class Server
+internal sealed class Server
 {
     /// <summary>
     /// Open records by death key. Tick walks a copy of the values because Close removes entries
